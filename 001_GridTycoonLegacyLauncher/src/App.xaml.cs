@@ -1,0 +1,2 @@
+using System.Windows;
+namespace GridTycoonLegacyLauncher { public partial class App : Application {} }
