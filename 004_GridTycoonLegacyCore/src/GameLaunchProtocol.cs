@@ -89,9 +89,7 @@ namespace GridTycoonLegacy.Core
                 sb.Append(Json.Serialize(fields[i].Value));
             }
             sb.Append('}');
-            // Strips every space and carriage return in the text, including those inside values.
-            // For example, a display name "Ann Lee" arrives as "AnnLee".
-            return sb.ToString().Replace(" ", string.Empty).Replace("\r", string.Empty);
+            return sb.ToString();
         }
 
         public static string Encode(
