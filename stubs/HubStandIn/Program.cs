@@ -1,11 +1,15 @@
 // HubStandIn: a plain stand-in for the launcher hub (the sign-in, game, licence and billing server
 // behind ProductConstants.ApiRoot), which cannot be had here. It is not the real server. It serves
-// HTTPS on loopback with a certificate that it makes and saves as a PEM file, reads its accounts
-// from hub-data.json beside it, keeps sessions, hardware reports and usage events in memory, and
-// answers from that data and the request. The launcher suite reaches it through IXMEREN_API_ROOT.
+// HTTPS on loopback with a certificate that it makes and saves as a PEM file, reads its accounts,
+// catalog, releases and rankings from hub-data.json beside it, keeps what changes (sessions,
+// reports, wallets, purchases) in memory, and answers from that data and the request. As a licence
+// and billing stand-in it always refuses a launch grant, never grants the node editor, and says the
+// full game is not bought unless a test's own call marks it. The launcher suite reaches it
+// through IXMEREN_API_ROOT.
 //
 //   dotnet run --project stubs/HubStandIn -- --port 5443 --cert-file /tmp/hub-cert.pem
 using System.Collections.Concurrent;
+using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -19,7 +23,17 @@ X509Certificate2 certificate = CreateCertificate(certFile);
 builder.Logging.ClearProviders();
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
 var app = builder.Build();
-var hub = new Hub(JsonNode.Parse(File.ReadAllText(dataFile))!["accounts"]!.AsArray());
+var hub = new Hub(JsonNode.Parse(File.ReadAllText(dataFile))!.AsObject());
+// Packages that the stand-in builds when it starts and serves under /packages/.
+var packages = new Dictionary<string, byte[]>
+{
+    [$"PowerGridTycoon-{hub.Release["version"]}.zip"] = Zip(new()
+    {
+        ["PowerGridTycoon/PowerGridTycoon.exe"] = "",
+        ["PowerGridTycoon/versions/PowerGridTycoon_versions.dll"] = (string)hub.Release["version"]!
+    })
+};
+string launcherApi = "/wp-json/simsub/v1/launcher/";
 
 app.MapPost("/wp-json/hub/api/user_login", async (HttpContext http) =>
 {
@@ -83,6 +97,159 @@ app.MapPost("/wp-json/ixmeren/v2/usage/events", async (HttpContext http) =>
     return Results.Json(new JsonObject { ["stored"] = true }, statusCode: 201);
 });
 
+app.MapGet("/wp-json/simsub/v1/launcher/account-summary", (HttpContext http) =>
+{
+    Session? session = hub.Authenticate(http);
+    if (session == null) return Error(401, "invalid_session", "登录会话已失效");
+    Account account = session.Account;
+    lock (hub)
+    {
+        var summary = new JsonObject { ["revenueWallet"] = account.Wallet(), ["pendingGridVoucherBalance"] = account.Pending };
+        foreach (string key in new[] { "hubVoucherBalance", "gridVoucherBalance", "goldBalance", "gameBalance", "lifetimeRevenue", "playerLevel", "hasCloudSave", "gameDate", "playHours", "completedCampaigns" })
+            summary[key] = account.Data[key]?.DeepClone();
+        return Results.Json(summary);
+    }
+});
+
+app.MapPost("/wp-json/simsub/v1/launcher/quiz-income/claim", (HttpContext http) =>
+{
+    Session? session = hub.Authenticate(http);
+    if (session == null) return Error(401, "invalid_session", "登录会话已失效");
+    Account account = session.Account;
+    lock (hub)
+    {
+        decimal claimed = account.Pending;
+        if (claimed > 0)
+        {
+            // Whole seconds, so the entry lies inside a window that ends now.
+            account.Ledger.Add(new LedgerEntry(account.Ledger.Count + 1, claimed, "income", DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()), "答题收益入账"));
+            account.Pending = 0;
+            account.WalletRevision++;
+        }
+        return Results.Json(new JsonObject { ["claim"] = new JsonObject { ["claimed"] = claimed, ["deferred"] = false }, ["revenueWallet"] = account.Wallet() });
+    }
+});
+
+app.MapGet(launcherApi + "revenue-wallet/ledger", (HttpContext http, string? cursor, long? windowEnd) =>
+{
+    Session? session = hub.Authenticate(http);
+    if (session == null) return Error(401, "invalid_session", "登录会话已失效");
+    Account account = session.Account;
+    const int pageSize = 2;
+    long end = windowEnd > 0 ? windowEnd.Value : DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    DateTimeOffset endTime = DateTimeOffset.FromUnixTimeSeconds(end), startTime = endTime.AddHours(-72);
+    long before = long.TryParse(cursor, out long id) ? id : long.MaxValue;
+    lock (hub)
+    {
+        var window = account.Ledger.Where(e => e.At >= startTime && e.At <= endTime).OrderByDescending(e => e.Id).ToList();
+        var page = window.Where(e => e.Id < before).Take(pageSize).ToList();
+        bool more = window.Any(e => e.Id < (page.Count > 0 ? page[^1].Id : before));
+        decimal running = account.Ledger.Where(e => e.Id <= (page.Count > 0 ? page[0].Id : 0)).Sum(e => e.Amount);
+        var items = new JsonArray();
+        foreach (LedgerEntry entry in page)
+        {
+            items.Add(new JsonObject
+            {
+                ["id"] = entry.Id, ["amount"] = entry.Amount, ["balanceAfter"] = running, ["direction"] = entry.Direction,
+                ["occurredAtUtc"] = Utc(entry.At), ["description"] = entry.Description, ["source"] = "stand-in"
+            });
+            running -= entry.Amount;
+        }
+        JsonObject result = account.Wallet();
+        result["retentionHours"] = 72;
+        result["windowEndUnixSeconds"] = end;
+        result["windowStartUtc"] = Utc(startTime);
+        result["windowEndUtc"] = Utc(endTime);
+        result["ledgerCoverageStartedAtUtc"] = Utc(startTime);
+        result["summary"] = new JsonObject { ["income"] = window.Where(e => e.Amount > 0).Sum(e => e.Amount), ["expense"] = -window.Where(e => e.Amount < 0).Sum(e => e.Amount) };
+        result["items"] = items;
+        result["hasMore"] = more;
+        result["nextCursor"] = more ? page[^1].Id.ToString() : "";
+        return Results.Json(result);
+    }
+});
+
+app.MapGet("/wp-json/simsub/v1/versions", () => Results.Json(new JsonObject { ["items"] = hub.Data["versions"]!.DeepClone() }));
+app.MapGet(launcherApi + "full-release", () => Results.Json(hub.Data["fullLauncherRelease"]!.DeepClone()));
+app.MapGet(launcherApi + "complaint-rankings", () => Results.Json(new JsonObject { ["items"] = hub.Data["complaintRankings"]!.DeepClone() }));
+app.MapGet("/wp-json/hub/api/ReadALLContentsTable", () => Results.Json(new JsonObject { ["items"] = hub.Data["catalog"]!.DeepClone() }));
+app.MapGet("/ixmeren/Legacy/legacy-launcher-release.json", () => Results.Json(hub.Data["launcherManifest"]!.DeepClone()));
+
+app.MapGet(launcherApi + "rankings", (string? metric, int? limit) =>
+{
+    var units = new Dictionary<string, string> { ["balance"] = "元", ["revenue"] = "元", ["hours"] = "小时", ["debt"] = "元" };
+    string key = metric != null && units.ContainsKey(metric) ? metric : "balance";
+    var rows = hub.Data["players"]!.AsArray().OrderByDescending(p => (decimal)p![key]!).Take(Math.Max(1, limit ?? 20)).Select((p, i) =>
+    {
+        JsonObject row = p!.DeepClone().AsObject();
+        row["rank"] = i + 1;
+        row["metricValue"] = ((decimal)p[key]!).ToString();
+        row["metricUnit"] = units[key];
+        return (JsonNode)row;
+    });
+    return Results.Json(new JsonObject { ["items"] = new JsonArray(rows.ToArray()) });
+});
+
+app.MapGet("/wp-json/simsub/v1/launcher/game-release", (HttpContext http) =>
+{
+    if (hub.Authenticate(http) == null) return Error(401, "invalid_session", "登录会话已失效");
+    JsonObject release = hub.Release.DeepClone().AsObject();
+    string name = $"PowerGridTycoon-{release["version"]}.zip";
+    release["packageUrl"] = $"https://{http.Request.Host}/packages/{name}";
+    release["packageSize"] = packages[name].Length;
+    release["packageSha256"] = Convert.ToHexString(SHA256.HashData(packages[name])).ToLowerInvariant();
+    return Results.Json(release);
+});
+
+app.MapGet("/packages/{name}", (string name) =>
+    packages.TryGetValue(name, out byte[]? bytes) ? Results.Bytes(bytes, "application/zip") : Error(404, "not_found", "安装包不存在"));
+
+// A licence server stand-in: the launch grant is always refused as not bought.
+app.MapPost("/wp-json/simsub/v1/license/launch-grant", (HttpContext http) =>
+{
+    if (hub.Authenticate(http) == null) return Error(401, "invalid_session", "登录会话已失效");
+    return Results.Json(new JsonObject
+    {
+        ["code"] = "purchase_required", ["message"] = "当前账号尚未获得电网大亨完整版授权",
+        ["purchaseUrl"] = (string?)hub.Data["purchaseUrl"], ["data"] = new JsonObject { ["status"] = 403 }
+    }, statusCode: 403);
+});
+
+app.MapGet(launcherApi + "commerce", (HttpContext http) =>
+{
+    Session? session = hub.Authenticate(http);
+    if (session == null) return Error(401, "invalid_session", "登录会话已失效");
+    return Results.Json(new JsonObject
+    {
+        ["launchPolicy"] = new JsonObject
+        {
+            ["enforcementEnabled"] = true, ["fullLaunchAllowed"] = session.Account.FullGameBought,
+            ["purchaseUrl"] = (string?)hub.Data["purchaseUrl"], ["steamDemoUrl"] = (string?)hub.Data["steamDemoUrl"]
+        },
+        ["reward"] = new JsonObject { ["enabled"] = false, ["eligible"] = false, ["locked"] = false, ["rank"] = 0, ["topN"] = 10, ["mode"] = "free" },
+        ["items"] = new JsonArray()
+    });
+});
+
+// Node editor access is never granted here.
+app.MapGet("/wp-json/simsub/v1/node-editor/access", (HttpContext http) =>
+    hub.Authenticate(http) == null ? Error(401, "invalid_session", "登录会话已失效")
+        : Results.Json(new JsonObject { ["enabled"] = true, ["allowed"] = false, ["reasonCode"] = "not_entitled", ["modes"] = new JsonArray(), ["matchedModes"] = new JsonArray() }));
+
+// A test's own calls: mark the full game bought, or start again from the data file.
+app.MapPost("/stand-in/accounts/{username}/purchase", (string username) =>
+{
+    Account? account = hub.Find(username);
+    if (account == null) return Error(404, "not_found", "账号不存在");
+    account.FullGameBought = true;
+    return Results.Json(new JsonObject { ["fullGameBought"] = true });
+});
+app.MapPost("/stand-in/reset", () =>
+{
+    hub = new Hub(JsonNode.Parse(File.ReadAllText(dataFile))!.AsObject());
+    return Results.Json(new JsonObject { ["reset"] = true });
+});
+
 // The stand-in's own view, for tests: what it has recorded for an account.
 app.MapGet("/stand-in/accounts/{username}", (string username) =>
 {
@@ -112,6 +279,17 @@ static string Text(JsonObject body, string name) =>
 static IResult Error(int status, string code, string message) =>
     Results.Json(new JsonObject { ["code"] = code, ["message"] = message, ["data"] = new JsonObject { ["status"] = status } }, statusCode: status);
 
+static string Utc(DateTimeOffset time) => time.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ");
+
+static byte[] Zip(Dictionary<string, string> files)
+{
+    using var buffer = new MemoryStream();
+    using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
+        foreach (var file in files)
+            using (var writer = new StreamWriter(zip.CreateEntry(file.Key).Open())) writer.Write(file.Value);
+    return buffer.ToArray();
+}
+
 // A self-signed certificate for localhost and 127.0.0.1, saved as PEM so that clients can trust it.
 // Each one has a subject of its own, so a trust store that already holds an earlier one adds it.
 static X509Certificate2 CreateCertificate(string pemFile)
@@ -137,13 +315,28 @@ sealed class Account(JsonNode data)
     public string Password => (string)Data["password"]!;
     public List<JsonNode> HardwareReports { get; } = new();
     public List<JsonNode> UsageEvents { get; } = new();
+    public decimal Pending { get; set; } = (decimal?)data["pendingGridVoucherBalance"] ?? 0m;
+    public bool FullGameBought { get; set; }
+    public long WalletRevision { get; set; }
+    public List<LedgerEntry> Ledger { get; } = (data["ledger"]?.AsArray() ?? new JsonArray()).Select((e, i) => new LedgerEntry(i + 1,
+        (decimal)e!["amount"]!, (string)e["direction"]!, DateTimeOffset.UtcNow.AddHours(-(double)e["hoursAgo"]!), (string)e["description"]!)).ToList();
+    public decimal WalletBalance => Ledger.Sum(e => e.Amount);
+
+    public JsonObject Wallet() => new()
+    {
+        ["currency"] = "earned_grid_vouchers", ["earnedVoucherBalance"] = WalletBalance, ["ledgerEpoch"] = 1, ["walletRevision"] = WalletRevision
+    };
 }
+
+sealed record LedgerEntry(long Id, decimal Amount, string Direction, DateTimeOffset At, string Description);
 
 sealed record Session(Account Account, string Device);
 
-sealed class Hub(JsonArray accounts)
+sealed class Hub(JsonObject data)
 {
-    private readonly List<Account> _accounts = accounts.Select(a => new Account(a!)).ToList();
+    private readonly List<Account> _accounts = data["accounts"]!.AsArray().Select(a => new Account(a!)).ToList();
+    public JsonObject Data { get; } = data;
+    public JsonObject Release => Data["release"]!.AsObject();
     public ConcurrentDictionary<string, Session> Sessions { get; } = new();
 
     public Account? Find(string name) => _accounts.FirstOrDefault(a =>

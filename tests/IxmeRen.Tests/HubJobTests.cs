@@ -13,7 +13,7 @@ namespace IxmeRen.Tests
     {
         private static readonly CancellationToken None = CancellationToken.None;
 
-        public HubJobTests() { TestSupport.Prepare(); }
+        public HubJobTests() { TestSupport.Prepare(); TestSupport.HubPost("/stand-in/reset", "{}"); }
 
         [Fact]
         public async Task SignInTakesOverValidatesWithHardwareRemembersAndLogsOut()
@@ -22,7 +22,7 @@ namespace IxmeRen.Tests
             {
                 var wrong = await Assert.ThrowsAsync<ApiException>(() => api.LoginAsync("gridplayer", "wrong", true, false, "1.0.0", None));
                 Assert.Equal(403, wrong.StatusCode);
-                TestSupport.HubPost(ProductConstants.LoginPath, "{\"username\":\"gridplayer\",\"password\":\"correct-horse\",\"device_id\":\"another-device\"}");
+                TestSupport.HubPost(ProductConstants.LoginPath, "{\"username\":\"gridplayer\",\"password\":\"correct-horse\",\"device_id\":\"another-device\",\"force_takeover\":true}");
                 await Assert.ThrowsAsync<LoginConflictException>(() => api.LoginAsync("gridplayer", "correct-horse", true, false, "1.0.0", None));
 
                 UserSession session = await api.LoginAsync("gridplayer", "correct-horse", true, true, "1.0.0", None);

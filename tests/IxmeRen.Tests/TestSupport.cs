@@ -6,6 +6,9 @@ using System.Text;
 using System.Threading;
 using GridTycoonLegacy.Core;
 
+// The hub tests share the stand-in's accounts, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace IxmeRen.Tests
 {
     /// <summary>
@@ -81,6 +84,13 @@ namespace IxmeRen.Tests
         {
             using (var http = new HttpClient())
                 return http.PostAsync(HubRoot + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>Starts the stand-in again from its data file and signs in to one of its accounts.</summary>
+        public static UserSession FreshSession(ApiClient api, string username, string password)
+        {
+            HubPost("/stand-in/reset", "{}");
+            return api.LoginAsync(username, password, false, true, "1.0.0", CancellationToken.None).GetAwaiter().GetResult();
         }
 
         public static System.Collections.Generic.Dictionary<string, object> HubAccount(string username)
