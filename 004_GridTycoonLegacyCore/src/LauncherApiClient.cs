@@ -304,13 +304,15 @@ namespace GridTycoonLegacy.Core {
         }
 
         /// <summary>
-        /// Sends JSON and reads a JSON object back. A refusal becomes ApiException with the
+        /// Sends JSON and reads a JSON object back; an idempotency key lets the server answer a
+        /// repeated order with the first one. A refusal becomes ApiException with the
         /// server's message and code, a time-out ApiTimeoutException and a failed connection
         /// ApiConnectionException.
         /// </summary>
-        private async Task<Dictionary<string, object>> SendAsync(HttpMethod method, string path, UserSession session, object body, CancellationToken cancellationToken) {
+        internal async Task<Dictionary<string, object>> SendAsync(HttpMethod method, string path, UserSession session, object body, CancellationToken cancellationToken, string idempotencyKey = null) {
             using (var request = new HttpRequestMessage(method, Root + path)) {
                 if (session != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.SessionToken ?? string.Empty);
+                if (!string.IsNullOrEmpty(idempotencyKey)) request.Headers.Add("Idempotency-Key", idempotencyKey);
                 if (body != null) request.Content = new StringContent(Json.Serialize(body), Encoding.UTF8, "application/json");
                 HttpResponseMessage response;
                 try {

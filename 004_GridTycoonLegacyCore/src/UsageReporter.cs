@@ -293,7 +293,9 @@ namespace GridTycoonLegacy.Core
         Bullet,
         Numbered,
         Rule,
-        Blank
+        Blank,
+        Ordered = Numbered,
+        BlankLine = Blank
     }
 
     public enum MarkdownInlineKind
@@ -301,7 +303,8 @@ namespace GridTycoonLegacy.Core
         Text,
         Strong,
         Code,
-        Link
+        Link,
+        Bold = Strong
     }
     public static class ProductConstants
     {

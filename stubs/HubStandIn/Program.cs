@@ -33,6 +33,8 @@ var packages = new Dictionary<string, byte[]>
         ["PowerGridTycoon/versions/PowerGridTycoon_versions.dll"] = (string)hub.Release["version"]!
     })
 };
+foreach (JsonNode? dlc in hub.Data["dlcs"]!.AsArray())
+    packages[$"dlc-{dlc!["id"]}.zip"] = Zip(new() { [$"PowerGridTycoon/PowerGridTycoonData/DLC/{dlc["id"]}/content.pak"] = $"{dlc["title"]} {dlc["version"]}" });
 string launcherApi = "/wp-json/simsub/v1/launcher/";
 
 app.MapPost("/wp-json/hub/api/user_login", async (HttpContext http) =>
@@ -236,13 +238,103 @@ app.MapGet("/wp-json/simsub/v1/node-editor/access", (HttpContext http) =>
     hub.Authenticate(http) == null ? Error(401, "invalid_session", "登录会话已失效")
         : Results.Json(new JsonObject { ["enabled"] = true, ["allowed"] = false, ["reasonCode"] = "not_entitled", ["modes"] = new JsonArray(), ["matchedModes"] = new JsonArray() }));
 
-// A test's own calls: mark the full game bought, or start again from the data file.
+// The DLC store: a catalogue in pages, free claims, gold purchases, and Alipay or WeChat orders
+// that stay pending until a test's own call marks them paid. An idempotency key gives back its order.
+app.MapGet(launcherApi + "dlc", (HttpContext http, int? page, string? owned) =>
+{
+    Session? session = hub.Authenticate(http);
+    if (session == null) return Error(401, "invalid_session", "登录会话已失效");
+    const int perPage = 2;
+    lock (hub)
+    {
+        var rows = hub.Data["dlcs"]!.AsArray().Select(d => d!.DeepClone().AsObject()).ToList();
+        rows.ForEach(row => row["owned"] = session.Account.OwnedDlcs.Contains((int)row["id"]!));
+        if (owned == "1") rows = rows.Where(row => (bool)row["owned"]!).ToList();
+        int pages = Math.Max(1, (rows.Count + perPage - 1) / perPage), current = Math.Clamp(page ?? 1, 1, pages);
+        return Results.Json(new JsonObject { ["page"] = current, ["totalPages"] = pages, ["items"] = new JsonArray(rows.Skip((current - 1) * perPage).Take(perPage).ToArray<JsonNode>()) });
+    }
+});
+
+app.MapPost(launcherApi + "dlc/{id:int}/orders", async (HttpContext http, int id) =>
+{
+    Session? session = hub.Authenticate(http);
+    if (session == null) return Error(401, "invalid_session", "登录会话已失效");
+    JsonObject body = await Body(http);
+    string key = http.Request.Headers["Idempotency-Key"].ToString();
+    Account account = session.Account;
+    lock (hub)
+    {
+        JsonObject? order = account.Orders.FirstOrDefault(o => key.Length > 0 && (string?)o["key"] == key);
+        if (order != null) return Results.Json(order);
+        JsonNode? dlc = hub.Data["dlcs"]!.AsArray().FirstOrDefault(d => (int)d!["id"]! == id);
+        if (dlc == null) return Error(404, "not_found", "DLC 不存在");
+        string method = Text(body, "method");
+        long gold = (long)dlc["priceGold"]!, minor = (long)dlc["priceMinor"]!;
+        long price = method == "gold" ? gold : method == "alipay" || method == "wechat" ? minor : 0;
+        if ((method == "free" && (gold != 0 || minor != 0)) || (method != "free" && price <= 0) || (long?)body["expectedAmount"] != price || Text(body, "manifestHash") != (string?)dlc["manifestHash"])
+            return Error(409, "price_changed", "DLC 价格或内容已变化，请刷新后重试");
+        string status = account.OwnedDlcs.Contains(id) ? "owned" : method == "alipay" || method == "wechat" ? "pending" : "paid";
+        if (status == "paid" && method == "gold")
+        {
+            decimal balance = decimal.Parse((string)account.Data["goldBalance"]!);
+            if (balance < gold) return Error(402, "insufficient_gold", "金币不足");
+            account.Data["goldBalance"] = (balance - gold).ToString();
+        }
+        if (status == "paid") account.OwnedDlcs.Add(id);
+        string number = $"DLC{account.UserId}-{account.Orders.Count + 1:D4}";
+        order = new JsonObject
+        {
+            ["orderNo"] = number, ["key"] = key, ["dlcId"] = id, ["method"] = method, ["amount"] = price, ["status"] = status,
+            ["checkoutUrl"] = status == "pending" ? $"https://checkout.example/pay/{number}" : ""
+        };
+        account.Orders.Add(order);
+        return Results.Json(order);
+    }
+});
+
+app.MapGet(launcherApi + "dlc/orders/{number}", (HttpContext http, string number) =>
+{
+    Session? session = hub.Authenticate(http);
+    if (session == null) return Error(401, "invalid_session", "登录会话已失效");
+    lock (hub)
+    {
+        JsonObject? order = session.Account.Orders.FirstOrDefault(o => (string?)o["orderNo"] == number);
+        return order == null ? Error(404, "not_found", "订单不存在") : Results.Json(order);
+    }
+});
+
+app.MapPost(launcherApi + "dlc/{id:int}/download", (HttpContext http, int id) =>
+{
+    Session? session = hub.Authenticate(http);
+    if (session == null) return Error(401, "invalid_session", "登录会话已失效");
+    if (!session.Account.OwnedDlcs.Contains(id)) return Error(403, "not_owned", "当前账号未拥有此 DLC");
+    byte[] package = packages[$"dlc-{id}.zip"];
+    return Results.Json(new JsonObject
+    {
+        ["id"] = id, ["packageUrl"] = $"https://{http.Request.Host}/packages/dlc-{id}.zip",
+        ["packageSize"] = package.Length, ["packageSha256"] = Convert.ToHexString(SHA256.HashData(package)).ToLowerInvariant()
+    });
+});
+
+// A test's own calls: mark the full game bought, pay an order, or start again from the data file.
 app.MapPost("/stand-in/accounts/{username}/purchase", (string username) =>
 {
     Account? account = hub.Find(username);
     if (account == null) return Error(404, "not_found", "账号不存在");
     account.FullGameBought = true;
     return Results.Json(new JsonObject { ["fullGameBought"] = true });
+});
+app.MapPost("/stand-in/orders/{number}/pay", (string number) =>
+{
+    lock (hub)
+    {
+        var (account, order) = hub.Order(number);
+        if (order == null) return Error(404, "not_found", "订单不存在");
+        order["status"] = "paid";
+        order["checkoutUrl"] = "";
+        account!.OwnedDlcs.Add((int)order["dlcId"]!);
+        return Results.Json(order);
+    }
 });
 app.MapPost("/stand-in/reset", () =>
 {
@@ -317,6 +409,8 @@ sealed class Account(JsonNode data)
     public List<JsonNode> UsageEvents { get; } = new();
     public decimal Pending { get; set; } = (decimal?)data["pendingGridVoucherBalance"] ?? 0m;
     public bool FullGameBought { get; set; }
+    public HashSet<int> OwnedDlcs { get; } = new();
+    public List<JsonObject> Orders { get; } = new();
     public long WalletRevision { get; set; }
     public List<LedgerEntry> Ledger { get; } = (data["ledger"]?.AsArray() ?? new JsonArray()).Select((e, i) => new LedgerEntry(i + 1,
         (decimal)e!["amount"]!, (string)e["direction"]!, DateTimeOffset.UtcNow.AddHours(-(double)e["hoursAgo"]!), (string)e["description"]!)).ToList();
@@ -348,6 +442,9 @@ sealed class Hub(JsonObject data)
         string header = http.Request.Headers.Authorization.ToString();
         return header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..].Trim() : string.Empty;
     }
+
+    public (Account?, JsonObject?) Order(string number) => _accounts.SelectMany(a => a.Orders.Select(o => (a, o)))
+        .Where(p => (string?)p.o["orderNo"] == number).Select(p => ((Account?)p.a, (JsonObject?)p.o)).FirstOrDefault();
 
     public Session? Authenticate(HttpContext http) => Sessions.TryGetValue(Token(http), out Session? session) ? session : null;
 }
