@@ -316,6 +316,23 @@ app.MapPost(launcherApi + "dlc/{id:int}/download", (HttpContext http, int id) =>
     });
 });
 
+// The knowledge quiz, the certificate exams and the recruitment market, as FeatureRequestAsync sends them.
+var features = new Dictionary<string, Func<Features, Account, string, JsonObject, JsonObject>>
+{
+    ["quiz"] = (f, a, action, body) => f.Quiz(a, action, body),
+    ["certificates"] = (f, a, action, body) => f.Certificates(a, action, body),
+    ["recruitment"] = (f, a, action, body) => f.Recruitment(a, action, body)
+};
+foreach (var feature in features)
+    app.MapPost(launcherApi + feature.Key + "/{**action}", async (HttpContext http, string action) =>
+    {
+        Session? session = hub.Authenticate(http);
+        if (session == null) return Error(401, "invalid_session", "登录会话已失效");
+        JsonObject body = await Body(http);
+        try { lock (hub) return Results.Json(feature.Value(hub.Features, session.Account, action, body)); }
+        catch (Refusal refusal) { return Error(refusal.Status, refusal.Code, refusal.Message); }
+    });
+
 // A test's own calls: mark the full game bought, pay an order, or start again from the data file.
 app.MapPost("/stand-in/accounts/{username}/purchase", (string username) =>
 {
@@ -411,6 +428,8 @@ sealed class Account(JsonNode data)
     public bool FullGameBought { get; set; }
     public HashSet<int> OwnedDlcs { get; } = new();
     public List<JsonObject> Orders { get; } = new();
+    public HashSet<string> AnsweredQuestions { get; } = new();
+    public List<JsonObject> Certificates { get; } = new();
     public long WalletRevision { get; set; }
     public List<LedgerEntry> Ledger { get; } = (data["ledger"]?.AsArray() ?? new JsonArray()).Select((e, i) => new LedgerEntry(i + 1,
         (decimal)e!["amount"]!, (string)e["direction"]!, DateTimeOffset.UtcNow.AddHours(-(double)e["hoursAgo"]!), (string)e["description"]!)).ToList();
@@ -431,6 +450,8 @@ sealed class Hub(JsonObject data)
     private readonly List<Account> _accounts = data["accounts"]!.AsArray().Select(a => new Account(a!)).ToList();
     public JsonObject Data { get; } = data;
     public JsonObject Release => Data["release"]!.AsObject();
+    public Features Features => _features ??= new Features(Data, Find);
+    private Features? _features;
     public ConcurrentDictionary<string, Session> Sessions { get; } = new();
 
     public Account? Find(string name) => _accounts.FirstOrDefault(a =>
