@@ -62,7 +62,7 @@ namespace GridTycoonLegacy.Core {
                 probe.Start();
                 port = ((IPEndPoint)probe.LocalEndpoint).Port;
                 probe.Stop();
-                listener.Prefixes.Add("http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + "/");
+                listener.Prefixes.Add("http://localhost:" + port.ToString(CultureInfo.InvariantCulture) + "/");
                 listener.Start();
             } catch (Exception ex) {
                 listener.Close();
@@ -76,7 +76,7 @@ namespace GridTycoonLegacy.Core {
                 _userId = userId;
                 _access = access;
                 _expiredSignalled = _remoteRefreshSignalled = false;
-                _baseUrl = "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + "/";
+                _baseUrl = "http://localhost:" + port.ToString(CultureInfo.InvariantCulture) + "/";
                 _queue = LoadQueue(QueueFile(userId));
                 _clock = new Timer(delegate { CheckAccess(); }, null, 1000, 1000);
             }

@@ -243,7 +243,7 @@ sealed class Features(JsonObject data, Func<string, Account?> find)
             }).ToArray()),
             ["staff"] = new JsonArray(_contracts.Where(c => mineIds.Contains((string?)c["companyId"])).Select(ContractView).ToArray()),
             ["staffJournal"] = new JsonArray(),
-            ["incomingApplications"] = new JsonArray(_applications.Where(a => (string?)a["kind"] == "apply" && mineIds.Contains((string?)Find(Postings, "postingKey", (string?)a["postingKey"])["companyId"])).Select(ApplicationView).ToArray()),
+            ["incomingApplications"] = new JsonArray(_applications.Where(a => mineIds.Contains((string?)Find(Postings, "postingKey", (string?)a["postingKey"])["companyId"])).Select(ApplicationView).ToArray()),
             ["myApplications"] = new JsonArray(_applications.Where(a => (string?)a["applicant"] == me).Select(ApplicationView).ToArray()),
             ["resume"] = Resumes.FirstOrDefault(r => (string?)r["username"] == me)?.DeepClone()
         };

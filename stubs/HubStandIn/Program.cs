@@ -7,6 +7,9 @@
 // full game is not bought unless a test's own call marks it. The launcher suite reaches it
 // through IXMEREN_API_ROOT.
 //
+// It also serves a launcher update made from the built suite's folder (the repository's bin/, or
+// --launcher-folder).
+//
 //   dotnet run --project stubs/HubStandIn -- --port 5443 --cert-file /tmp/hub-cert.pem
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -19,6 +22,7 @@ var builder = WebApplication.CreateBuilder(args);
 int port = int.Parse(builder.Configuration["port"] ?? "5443");
 string certFile = Path.GetFullPath(builder.Configuration["cert-file"] ?? "hub-cert.pem");
 string dataFile = builder.Configuration["data-file"] ?? Path.Combine(AppContext.BaseDirectory, "hub-data.json");
+string launcherFolder = builder.Configuration["launcher-folder"] ?? RepositoryBin();
 X509Certificate2 certificate = CreateCertificate(certFile);
 builder.Logging.ClearProviders();
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
@@ -33,6 +37,11 @@ var packages = new Dictionary<string, byte[]>
         ["PowerGridTycoon/versions/PowerGridTycoon_versions.dll"] = (string)hub.Release["version"]!
     })
 };
+using (var launcher = new MemoryStream())
+{
+    ZipFile.CreateFromDirectory(launcherFolder, launcher);
+    packages[$"IxmeRen-{hub.Data["launcherManifest"]!["version"]}.zip"] = launcher.ToArray();
+}
 foreach (JsonNode? dlc in hub.Data["dlcs"]!.AsArray())
     packages[$"dlc-{dlc!["id"]}.zip"] = Zip(new() { [$"PowerGridTycoon/PowerGridTycoonData/DLC/{dlc["id"]}/content.pak"] = $"{dlc["title"]} {dlc["version"]}" });
 string launcherApi = "/wp-json/simsub/v1/launcher/";
@@ -175,7 +184,12 @@ app.MapGet("/wp-json/simsub/v1/versions", () => Results.Json(new JsonObject { ["
 app.MapGet(launcherApi + "full-release", () => Results.Json(hub.Data["fullLauncherRelease"]!.DeepClone()));
 app.MapGet(launcherApi + "complaint-rankings", () => Results.Json(new JsonObject { ["items"] = hub.Data["complaintRankings"]!.DeepClone() }));
 app.MapGet("/wp-json/hub/api/ReadALLContentsTable", () => Results.Json(new JsonObject { ["items"] = hub.Data["catalog"]!.DeepClone() }));
-app.MapGet("/ixmeren/Legacy/legacy-launcher-release.json", () => Results.Json(hub.Data["launcherManifest"]!.DeepClone()));
+app.MapGet("/ixmeren/Legacy/legacy-launcher-release.json", (HttpContext http) =>
+{
+    JsonObject manifest = hub.Data["launcherManifest"]!.DeepClone().AsObject();
+    Describe(manifest, http, $"IxmeRen-{manifest["version"]}.zip", "size", "sha256");
+    return Results.Json(manifest);
+});
 
 app.MapGet(launcherApi + "rankings", (string? metric, int? limit) =>
 {
@@ -196,10 +210,7 @@ app.MapGet("/wp-json/simsub/v1/launcher/game-release", (HttpContext http) =>
 {
     if (hub.Authenticate(http) == null) return Error(401, "invalid_session", "登录会话已失效");
     JsonObject release = hub.Release.DeepClone().AsObject();
-    string name = $"PowerGridTycoon-{release["version"]}.zip";
-    release["packageUrl"] = $"https://{http.Request.Host}/packages/{name}";
-    release["packageSize"] = packages[name].Length;
-    release["packageSha256"] = Convert.ToHexString(SHA256.HashData(packages[name])).ToLowerInvariant();
+    Describe(release, http, $"PowerGridTycoon-{release["version"]}.zip", "packageSize", "packageSha256");
     return Results.Json(release);
 });
 
@@ -221,6 +232,9 @@ app.MapGet(launcherApi + "commerce", (HttpContext http) =>
 {
     Session? session = hub.Authenticate(http);
     if (session == null) return Error(401, "invalid_session", "登录会话已失效");
+    // The tester reward programme and its list, and the account's own place on it.
+    JsonNode testers = hub.Data["testerRewards"]!;
+    JsonNode? tester = session.Account.Data["tester"];
     return Results.Json(new JsonObject
     {
         ["launchPolicy"] = new JsonObject
@@ -228,8 +242,12 @@ app.MapGet(launcherApi + "commerce", (HttpContext http) =>
             ["enforcementEnabled"] = true, ["fullLaunchAllowed"] = session.Account.FullGameBought,
             ["purchaseUrl"] = (string?)hub.Data["purchaseUrl"], ["steamDemoUrl"] = (string?)hub.Data["steamDemoUrl"]
         },
-        ["reward"] = new JsonObject { ["enabled"] = false, ["eligible"] = false, ["locked"] = false, ["rank"] = 0, ["topN"] = 10, ["mode"] = "free" },
-        ["items"] = new JsonArray()
+        ["reward"] = new JsonObject
+        {
+            ["enabled"] = testers["enabled"]!.DeepClone(), ["topN"] = testers["topN"]!.DeepClone(), ["mode"] = testers["mode"]!.DeepClone(),
+            ["eligible"] = (bool?)tester?["eligible"] ?? false, ["locked"] = (bool?)tester?["locked"] ?? false, ["rank"] = (int?)tester?["rank"] ?? 0
+        },
+        ["items"] = testers["items"]!.DeepClone()
     });
 });
 
@@ -308,12 +326,9 @@ app.MapPost(launcherApi + "dlc/{id:int}/download", (HttpContext http, int id) =>
     Session? session = hub.Authenticate(http);
     if (session == null) return Error(401, "invalid_session", "登录会话已失效");
     if (!session.Account.OwnedDlcs.Contains(id)) return Error(403, "not_owned", "当前账号未拥有此 DLC");
-    byte[] package = packages[$"dlc-{id}.zip"];
-    return Results.Json(new JsonObject
-    {
-        ["id"] = id, ["packageUrl"] = $"https://{http.Request.Host}/packages/dlc-{id}.zip",
-        ["packageSize"] = package.Length, ["packageSha256"] = Convert.ToHexString(SHA256.HashData(package)).ToLowerInvariant()
-    });
+    var download = new JsonObject { ["id"] = id };
+    Describe(download, http, $"dlc-{id}.zip", "packageSize", "packageSha256");
+    return Results.Json(download);
 });
 
 // The knowledge quiz, the certificate exams and the recruitment market, as FeatureRequestAsync sends them.
@@ -373,6 +388,14 @@ app.MapGet("/stand-in/accounts/{username}", (string username) =>
         });
 });
 
+// Names a package built above in an answer: its address, and its size and SHA-256 under the keys that the client reads.
+void Describe(JsonObject answer, HttpContext http, string name, string sizeKey, string sha256Key)
+{
+    answer["packageUrl"] = $"https://{http.Request.Host}/packages/{name}";
+    answer[sizeKey] = packages[name].Length;
+    answer[sha256Key] = Convert.ToHexString(SHA256.HashData(packages[name])).ToLowerInvariant();
+}
+
 app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"HubStandIn listening on https://localhost:{port}/ (certificate {certFile})"));
 app.Run();
 
@@ -397,6 +420,14 @@ static byte[] Zip(Dictionary<string, string> files)
         foreach (var file in files)
             using (var writer = new StreamWriter(zip.CreateEntry(file.Key).Open())) writer.Write(file.Value);
     return buffer.ToArray();
+}
+
+// The suite's build output: bin/ in the folder above the stand-in that holds IxmeRen.sln.
+static string RepositoryBin()
+{
+    DirectoryInfo? folder = new(AppContext.BaseDirectory);
+    while (folder != null && !File.Exists(Path.Combine(folder.FullName, "IxmeRen.sln"))) folder = folder.Parent;
+    return Path.Combine(folder?.FullName ?? ".", "bin");
 }
 
 // A self-signed certificate for localhost and 127.0.0.1, saved as PEM so that clients can trust it.

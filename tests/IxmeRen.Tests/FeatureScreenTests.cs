@@ -79,6 +79,20 @@ namespace IxmeRen.Tests
         }
 
         [Fact]
+        public async Task ACompanyWithdrawsTheOfferItSentFromItsIncomingList()
+        {
+            UserSession owner = TestSupport.FreshSession(_api, "gridplayer", "correct-horse");
+            await Call(owner, "recruitment/applications/offer", new Dictionary<string, object> { { "postingKey", "post-1" }, { "resumeKey", "CV-seed" } });
+            var offer = Json.Object(Assert.Single(Json.Array(Json.Value(await Call(owner, "recruitment/my"), "incomingApplications"))));
+            Assert.Equal("offer", Json.String(offer, "kind"));
+            await Call(owner, "recruitment/applications/withdraw", new Dictionary<string, object> { { "applicationKey", Json.String(offer, "applicationKey") } });
+
+            UserSession applicant = await _api.LoginAsync("usagetester", "usage-pass", false, true, "1.0.0", None);
+            var received = Json.Object(Assert.Single(Json.Array(Json.Value(await Call(applicant, "recruitment/my"), "myApplications"))));
+            Assert.Equal("withdrawn", Json.String(received, "status"));
+        }
+
+        [Fact]
         public async Task AFailedExamGivesNoCertificateAndApplyingWithoutOneIsRefused()
         {
             UserSession shopper = TestSupport.FreshSession(_api, "shopper", "shop-pass");

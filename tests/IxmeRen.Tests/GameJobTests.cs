@@ -85,6 +85,12 @@ namespace IxmeRen.Tests
             Assert.True(commerce.PolicyKnown);
             Assert.False(commerce.FullLaunchAllowed);
             Assert.Equal("启动试玩", commerce.PrimaryActionText(true, false, false));
+            Assert.True(commerce.TesterRewardsEnabled);
+            Assert.True(commerce.TesterEligible);
+            Assert.Equal("测试玩家奖励 · 第 2 名", commerce.TesterBadge);
+            Assert.Equal(new[] { "#1  王工 · 96 分", "#2  Ann Lee · 88.5 分" }, commerce.Testers.ToArray());
+            UserSession shopper = await _api.LoginAsync("shopper", "shop-pass", false, true, "1.0.0", None);
+            Assert.False((await _api.GetCommerceStateAsync(shopper, None)).TesterEligible);
 
             TestSupport.HubPost("/stand-in/accounts/gridplayer/purchase", "{}");
             commerce = await _api.GetCommerceStateAsync(_session, None);
@@ -113,15 +119,6 @@ namespace IxmeRen.Tests
             Assert.Equal(new long[] { 5, 4, 3, 2 }, wallet.Items.ConvertAll(i => i.Id).ToArray());
             Assert.Equal(7.5m, wallet.Items[0].Amount);
             Assert.Equal("40", wallet.BalanceText);
-        }
-
-        [Fact]
-        public async Task LauncherManifestOffersANewerVersion()
-        {
-            LauncherManifest manifest = await _api.GetLauncherManifestAsync(None);
-            Assert.True(manifest.Enabled);
-            Assert.True(VersionUtil.Compare("1.2.0", manifest.Version) < 0);
-            Assert.True(VersionUtil.Compare("1.3.0", manifest.Version) >= 0);
         }
     }
 }

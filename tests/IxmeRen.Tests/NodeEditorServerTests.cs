@@ -62,7 +62,8 @@ namespace IxmeRen.Tests
             {
                 Assert.True(server.RenewEditorTicket());
                 string editor = server.EditorUrl;
-                Assert.True(new Uri(editor).IsLoopback);
+                // HTTP.sys lets a user without administrator rights listen on localhost, not on an IP address.
+                Assert.Equal("localhost", new Uri(editor).Host);
                 HttpResponseMessage page = await browser.GetAsync(editor);
                 Assert.Equal("<h1>节点编辑器</h1>", await page.Content.ReadAsStringAsync());
                 Assert.Equal(HttpStatusCode.Forbidden, (await browser.GetAsync(editor)).StatusCode);

@@ -1,4 +1,10 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using GridTycoonLegacy.Core;
 using Xunit;
 
 namespace IxmeRen.Tests
@@ -55,6 +61,59 @@ namespace IxmeRen.Tests
 
             Assert.Equal(0, TestSupport.RunMono(updater, arguments + "\"" + outside + "\"", dataHome));
             Assert.True(Directory.Exists(outside));
+        }
+
+        /// <summary>
+        /// The launcher's self-update as ApplyLauncherUpdateAsync runs it: the hub's manifest, its
+        /// package downloaded and extracted, and the updater copied out of it and started with the
+        /// launcher's arguments. The restarted IxmeRen.exe finds no .NET 4.8 in an empty registry
+        /// and stays on its dialog, which shows that it ran.
+        /// </summary>
+        [Fact]
+        public async Task LauncherUpdateFromTheHubInstallsItsPackageAndRestarts()
+        {
+            TestSupport.Prepare();
+            LauncherManifest manifest;
+            string archive, staging, updateRoot;
+            using (var api = new ApiClient())
+            {
+                manifest = await api.GetLauncherManifestAsync(CancellationToken.None);
+                Assert.True(VersionUtil.Compare("1.0.0", manifest.Version) < 0);
+                updateRoot = Path.Combine(Paths.UpdatesRoot, manifest.Version + "-" + Guid.NewGuid().ToString("N"));
+                archive = updateRoot + ".zip";
+                staging = Path.Combine(updateRoot, "staging");
+                await PackageService.DownloadAsync(api.Http, manifest.PackageUrl, archive, manifest.Size, manifest.Sha256, null, CancellationToken.None);
+            }
+            PackageService.ExtractOverlay(archive, staging, null, null);
+            string source = Path.GetDirectoryName(Directory.GetFiles(staging, "IxmeRen.exe", SearchOption.AllDirectories).First());
+            string updater = Path.Combine(Path.GetTempPath(), "IxmeRenUpdater-" + Guid.NewGuid().ToString("N") + ".exe");
+            File.Copy(Path.Combine(source, "IxmeRenUpdater.exe"), updater, true);
+            string target = TestSupport.NewFolder(), restart = Path.Combine(target, "IxmeRen.exe");
+            int ended;
+            using (Process done = Process.Start("true")) { done.WaitForExit(); ended = done.Id; }
+
+            Assert.Equal(0, TestSupport.RunMono(updater, "--wait-pid " + ended + " --source \"" + source + "\" --target \"" + target +
+                "\" --restart \"" + restart + "\" --cleanup \"" + updateRoot + "\"", TestSupport.DataHome, TestSupport.NewFolder()));
+
+            foreach (string program in new[] { "IxmeRen.exe", "IxmeRenUpdater.exe", "IxmeRen.Client.exe", "GridTycoonLegacy.Core.dll" })
+                Assert.Equal(File.ReadAllBytes(Path.Combine(TestSupport.BinFolder, program)), File.ReadAllBytes(Path.Combine(target, program)));
+            Assert.False(Directory.Exists(updateRoot));
+            int restarted = 0;
+            Assert.True(TestSupport.WaitFor(() => (restarted = Running(restart)) > 0));
+            Process.GetProcessById(restarted).Kill();
+        }
+
+        /// <summary>The id of a running process whose command line names the program, or 0.</summary>
+        private static int Running(string program)
+        {
+            foreach (string process in Directory.GetDirectories("/proc"))
+            {
+                int id;
+                try { if (int.TryParse(Path.GetFileName(process), out id) && File.ReadAllText(Path.Combine(process, "cmdline")).Contains(program)) return id; }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+            }
+            return 0;
         }
     }
 }
