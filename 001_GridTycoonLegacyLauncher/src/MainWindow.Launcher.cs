@@ -212,6 +212,7 @@ namespace GridTycoonLegacyLauncher
         private async Task CheckLauncherUpdateAsync(bool interactive)
         {
             if (_busy & interactive) return;
+            bool applying = false;
             try
             {
                 if (interactive) SetBusy(true, "正在检查启动器更新…");
@@ -237,6 +238,7 @@ namespace GridTycoonLegacyLauncher
                     "Win7 简洁启动器更新", MessageBoxButton.YesNo, MessageBoxImage.Information) ==
                     MessageBoxResult.Yes)
                 {
+                    applying = true;
                     await ApplyLauncherUpdateAsync(m);
                 }
                 else if (m.Mandatory)
@@ -247,13 +249,13 @@ namespace GridTycoonLegacyLauncher
             catch (Exception ex)
             {
                 ShowProgress(false);
-                if (interactive)
+                if (interactive || applying)
                     MessageBox.Show("暂时无法检查更新：" + Friendly(ex), "Win7 简洁启动器更新",
                         MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             finally
             {
-                if (interactive) SetBusy(false, "就绪");
+                if (interactive || applying) SetBusy(false, "就绪");
             }
         }
 
