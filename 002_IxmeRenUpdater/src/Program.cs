@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace IxmeRenUpdater
@@ -176,7 +177,9 @@ namespace IxmeRenUpdater
         }
 
         private static string Full(string value) { return Path.GetFullPath(value).TrimEnd(Path.DirectorySeparatorChar); }
-        private static string Quote(string value) { return "\"" + (value ?? string.Empty).Replace("\"", "\\\"") + "\""; }
+        // A run of backslashes before an embedded or the closing quote is doubled, so a path
+        // that ends with a backslash does not escape the quote that closes it.
+        private static string Quote(string value) { return "\"" + Regex.Replace(Regex.Replace(value ?? string.Empty, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\""; }
 
         private static bool IsAdministrator()
         {

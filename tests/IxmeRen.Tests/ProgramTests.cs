@@ -64,6 +64,47 @@ namespace IxmeRen.Tests
         }
 
         /// <summary>
+        /// An updater that may not write the install starts a copy of itself to retry elevated. It
+        /// runs here as the unprivileged user 65534, with a source path that ends in a backslash as
+        /// a Windows folder may; the copy, refused again, stays on its error dialog.
+        /// </summary>
+        [Fact]
+        public void UpdaterHandsItsArgumentsUnchangedToTheCopyItStartsForElevation()
+        {
+            string root = TestSupport.NewFolder();
+            string source = Path.Combine(root, "source\\"), target = Path.Combine(root, "target"), home = Path.Combine(root, "home");
+            string updater = Path.Combine(root, "IxmeRenUpdater.exe"), key = Path.Combine(root, "display-key");
+            Directory.CreateDirectory(source);
+            Directory.CreateDirectory(target);
+            Directory.CreateDirectory(home);
+            File.WriteAllText(Path.Combine(source, "IxmeRen.exe"), "new");
+            File.Copy(Path.Combine(TestSupport.BinFolder, "IxmeRenUpdater.exe"), updater);
+            File.Copy(Environment.GetEnvironmentVariable("XAUTHORITY"), key);
+            Process.Start("chmod", "777 \"" + home + "\" \"" + key + "\"").WaitForExit();
+            var start = new ProcessStartInfo("setpriv", "--reuid=65534 --regid=65534 --clear-groups mono \"" + updater + "\" --source \"" + source +
+                "\\\" --target \"" + target + "\" --restart \"" + Path.Combine(target, "IxmeRen.exe") + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["HOME"] = home;
+            start.EnvironmentVariables["XAUTHORITY"] = key;
+
+            using (Process process = Process.Start(start))
+            {
+                bool exited = process.WaitForExit(60000);
+                if (!exited) process.Kill();
+                Assert.True(exited);
+                Assert.Equal(0, process.ExitCode);
+            }
+
+            int copy = 0;
+            Assert.True(TestSupport.WaitFor(() => (copy = Running(updater)) > 0));
+            string[] arguments = File.ReadAllText("/proc/" + copy + "/cmdline").Split('\0');
+            Process.GetProcessById(copy).Kill();
+            Assert.Equal(source, arguments[Array.IndexOf(arguments, "--source") + 1]);
+            Assert.Equal(target, arguments[Array.IndexOf(arguments, "--target") + 1]);
+            Assert.Equal("true", arguments[Array.IndexOf(arguments, "--elevated") + 1]);
+            Assert.False(File.Exists(Path.Combine(target, "IxmeRen.exe")));
+        }
+
+        /// <summary>
         /// The launcher's self-update as ApplyLauncherUpdateAsync runs it: the hub's manifest, its
         /// package downloaded and extracted, and the updater copied out of it and started with the
         /// launcher's arguments. The restarted IxmeRen.exe finds no .NET 4.8 in an empty registry
