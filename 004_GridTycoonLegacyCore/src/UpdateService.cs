@@ -47,8 +47,9 @@ namespace GridTycoonLegacy.Core
                         await output.WriteAsync(buffer, 0, read, cancellationToken).ConfigureAwait(false);
                         totalRead += read;
                         // The expected size wins over Content-Length so the bar follows the
-                        // verified length; with neither known, progress stays at 0.
-                        long total = expectedSize ?? contentLength ?? 0;
+                        // verified length; a zero expected size counts as unknown, as in the size
+                        // check below, and with neither known, progress stays at 0.
+                        long total = expectedSize > 0 ? expectedSize.Value : contentLength ?? 0;
                         // Capped at 99 so 100 is reported only after verification and the move.
                         // Example: 50 MB of 200 MB gives 25.
                         int percent = total > 0 ? (int)Math.Min(99, totalRead * 100 / total) : 0;
