@@ -73,7 +73,7 @@ namespace GridTycoonLegacy.Core
                 if (_disposed) { return; }
                 // The queue is bounded at 2048 entries; a null result means the event was not
                 // queued, so nothing is saved or dispatched.
-                if (UsageEventQueue.Enqueue(_pending, entry, 2048) == null) { return; }
+                if (UsageEventQueue.Enqueue(_pending, entry, UsageEventQueue.MaximumEvents) == null) { return; }
                 PersistSafely();
             }
             TryDispatch();
