@@ -432,9 +432,9 @@ namespace GridTycoonLegacyLauncher
                 var p = Card(Json.String(o, "companyName") + " · 编制 " + Json.Int(o, "activeEmployees") + "/" + Json.Int(o, "capacity"));
                 Line(p, Json.String(o, "missionTitle") + " · 值班休息室 " + Json.Int(o, "dutyRestRooms") + " 座 · 招聘中名额 " + Json.Int(o, "openSlots") + (Json.Int(o, "pendingJournalEntries") > 0 ? " · 待应用员工工作记录 " + Json.Int(o, "pendingJournalEntries") + " 条" : ""));
                 Line(p, "发布招聘：进入该电网大亨关卡，打开“人员招聘”面板选择岗位与薪资发布（招聘费用使用收益电网券）。", .7);
-                foreach (var item2 in Json.Array(Json.Value(o, "postings")))
+                foreach (var posting in Json.Array(Json.Value(o, "postings")))
                 {
-                    var pos = Json.Object(item2);
+                    var pos = Json.Object(posting);
                     var key = Json.String(pos, "postingKey");
                     Line(p, "· " + Json.String(pos, "title") + " · " + S(Json.String(pos, "status")) + " · " + Money(pos, "monthlySalary") + "/月 · 已招 " + Json.Int(pos, "hiredCount") + "/" + Json.Int(pos, "headcount"));
                     if (Json.String(pos, "status") == "open")
@@ -530,8 +530,8 @@ namespace GridTycoonLegacyLauncher
             // without offer controls.
             var open = new List<Dictionary<string, object>>();
             foreach (var item in Json.Array(Json.Value(_my, "companies")))
-                foreach (var item2 in Json.Array(Json.Value(Json.Object(item), "postings")))
-                    if (Json.String(Json.Object(item2), "status") == "open") open.Add(Json.Object(item2));
+                foreach (var posting in Json.Array(Json.Value(Json.Object(item), "postings")))
+                    if (Json.String(Json.Object(posting), "status") == "open") open.Add(Json.Object(posting));
             var rows = Json.Array(Json.Value(talent, "items")).Select(Json.Object).ToList();
             if (rows.Count == 0) { Empty("人才市场暂无公开简历。"); return; }
             foreach (var r in rows)
